@@ -153,8 +153,8 @@ namespace pkteachers
                 string database = pincode;
                 string new_connectionString = $"Server=db.school.example,1433;User Id=<db-user>;Password=<db-password>;Database={database}_myschool;Encrypt=True;TrustServerCertificate=False;";
 
-                DateTime fromDate = FromDatePicker.Date;
-                DateTime toDate = ToDatePicker.Date;
+                DateTime fromDate = FromDatePicker.Date.Value;
+                DateTime toDate = ToDatePicker.Date.Value;
 
                 List<CreditItem> creditList = new List<CreditItem>();
 
@@ -239,8 +239,8 @@ namespace pkteachers
                 string database = pincode;
                 string new_connectionString = $"Server=db.school.example,1433;User Id=<db-user>;Password=<db-password>;Database={database}_myschool;Encrypt=True;TrustServerCertificate=False;";
 
-                DateTime fromDate = FromDatePicker.Date;
-                DateTime toDate = ToDatePicker.Date;
+                DateTime fromDate = FromDatePicker.Date.Value;
+                DateTime toDate = ToDatePicker.Date.Value;
 
                 List<CreditItem> debitList = new List<CreditItem>();
 

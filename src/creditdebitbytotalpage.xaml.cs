@@ -20,10 +20,10 @@ public partial class creditdebitbytotalpage : ContentPage
         InitializeComponent(); // Page file name "creditdebitbytotalpage.xaml.cs"
 
         var globalData = GlobalData.Instance;
-        decimal CompanyValue = globalData.Company;
+        string CompanyValue = globalData.Company;
         pincode = globalData.Pincode;
         addressNumber = globalData.AddressNumber;
-        decimal WithdrawalValue = globalData.Withdrawal;
+        string WithdrawalValue = globalData.Withdrawal;
 
         // ✅ Load image & school name from SQL
         LoadTeacherImage();
@@ -138,8 +138,8 @@ public partial class creditdebitbytotalpage : ContentPage
         {
             var connectionString = $"Server=db.example,1433;User Id=app_user;Password=YOUR_DB_PASSWORD;Database={pincode}_myschool;Encrypt=True;TrustServerCertificate=False;";
 
-            DateTime fromDate = FromDatePicker.Date;
-            DateTime toDate = ToDatePicker.Date;
+            DateTime fromDate = FromDatePicker.Date.Value;
+            DateTime toDate = ToDatePicker.Date.Value;
 
             List<CreditItem> creditList = new List<CreditItem>();
 
@@ -223,8 +223,8 @@ public partial class creditdebitbytotalpage : ContentPage
         {
             var connectionString = $"Server=db.example,1433;User Id=app_user;Password=YOUR_DB_PASSWORD;Database={pincode}_myschool;Encrypt=True;TrustServerCertificate=False;";
 
-            DateTime fromDate = FromDatePicker.Date;
-            DateTime toDate = ToDatePicker.Date;
+            DateTime fromDate = FromDatePicker.Date.Value;
+            DateTime toDate = ToDatePicker.Date.Value;
 
             List<CreditItem> creditList = new List<CreditItem>();
 

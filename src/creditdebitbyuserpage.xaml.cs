@@ -137,8 +137,8 @@ public partial class creditdebitbyuserpage : ContentPage
         {
             string connString = "Server=drareno.com,1433;User Id=Galvazo;Password=<password>;Database="+pincode+"_myschool;Encrypt=True;TrustServerCertificate=False;";
 
-            DateTime fromDate = FromDatePicker.Date;
-            DateTime toDate = ToDatePicker.Date;
+            DateTime fromDate = FromDatePicker.Date.Value;
+            DateTime toDate = ToDatePicker.Date.Value;
 
             string user = UserPicker.SelectedItem?.ToString()?.Trim() ?? "";
             user = user.Length >= 2 ? user.Substring(0, 2) : user;
@@ -236,8 +236,8 @@ ORDER BY head_name;";
         {
             string connString = "Server=drareno.com,1433;User Id=Galvazo;Password=<password>;Database="+pincode+"_myschool;Encrypt=True;TrustServerCertificate=False;";
 
-            DateTime fromDate = FromDatePicker.Date;
-            DateTime toDate = ToDatePicker.Date;
+            DateTime fromDate = FromDatePicker.Date.Value;
+            DateTime toDate = ToDatePicker.Date.Value;
 
             string user = UserPicker.SelectedItem?.ToString()?.Trim() ?? "";
             user = user.Length >= 2 ? user.Substring(0, 2) : user;

@@ -141,10 +141,10 @@ public partial class creditdebitcollegebyuserpage : ContentPage
             // its own database.
             string connectionString2 = $"Server=sql.school.example,1433;User Id=<db-user>;Password=<db-password>;Database={pincode}_myschool;Encrypt=True;TrustServerCertificate=False;";
 
-            DateTime fromDate = FromDatePicker.Date;
+            DateTime fromDate = FromDatePicker.Date.Value;
             // DatePicker.Date has a time of 00:00, so the upper bound is midnight at the start of
             // the chosen day.
-            DateTime toDate = ToDatePicker.Date;
+            DateTime toDate = ToDatePicker.Date.Value;
             string selectedUser = UserPicker.SelectedItem?.ToString()?.Trim() ?? "";
 
             // Only the first two characters of the selected user are matched against the start of
@@ -259,8 +259,8 @@ ORDER BY head_name;";
         {
             string connectionString2 = $"Server=sql.school.example,1433;User Id=<db-user>;Password=<db-password>;Database={pincode}_myschool;Encrypt=True;TrustServerCertificate=False;";
 
-            DateTime fromDate = FromDatePicker.Date;
-            DateTime toDate = ToDatePicker.Date;
+            DateTime fromDate = FromDatePicker.Date.Value;
+            DateTime toDate = ToDatePicker.Date.Value;
             string selectedUser = UserPicker.SelectedItem?.ToString()?.Trim() ?? "";
 
             string prefix = selectedUser.Length >= 2

@@ -1,4 +1,3 @@
-using pkteachers.Services;
 using Microsoft.Data.SqlClient;
 using System;
 using System.Collections.Generic;

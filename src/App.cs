@@ -1,0 +1,10 @@
+namespace pkteachers
+{
+    public class App : Application
+    {
+        public App()
+        {
+            MainPage = new AppShell();
+        }
+    }
+}

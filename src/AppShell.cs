@@ -1,0 +1,10 @@
+namespace pkteachers
+{
+    public class AppShell : Shell
+    {
+        public AppShell()
+        {
+            Items.Add(new ShellContent { ContentTemplate = new DataTemplate(typeof(MainPage)) });
+        }
+    }
+}

@@ -1,0 +1,6 @@
+namespace pkteachers
+{
+    public partial class MarkstsickPage : ContentPage
+    {
+    }
+}
