@@ -11,7 +11,7 @@ namespace pkteachers
         private string online_picture_path;
 		private string teacherName;
         int myserial;
-        private string connectionString = "Server=db.school-server.example,1433;User Id=YOUR_DB_USER;Password=YOUR_DB_PASSWORD;Database=school_main;Encrypt=True;TrustServerCertificate=False;";
+        private string connectionString = "Server=db.school-server.example,1433;User Id=YOUR_DB_USER;Password=YOUR_DB_PASSWORD;Database=school_directory;Encrypt=True;TrustServerCertificate=False;";
         public allothomeworkapage()
         {
             InitializeComponent();
@@ -176,6 +176,9 @@ namespace pkteachers
 
                 // Call the method to populate subjects based on the selected class
                 await PopulateSubjectPickerAsync(selectedClass, addressNumber, pincode);
+                // The refilled subject list keeps its index without raising SelectedIndexChanged.
+                if (SubjectPicker.SelectedItem != null)
+                    await LoadHomeworkAsync(selectedClass, SubjectPicker.SelectedItem.ToString(), pincode);
             }
         }
 
