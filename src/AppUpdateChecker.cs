@@ -11,7 +11,7 @@ namespace pkteachers
     public class AppUpdateChecker
     {
         private static readonly HttpClient httpClient = new HttpClient();
-        private const string VersionUrl = "https://updates.example/install_hybrid/TeachersPortalSystem.json";
+        private static string VersionUrl => System.Environment.GetEnvironmentVariable("UPDATE_INFO_URL") ?? "https://updates.example/install_hybrid/TeachersPortalSystem.json";
 
         public async Task CheckForUpdate()
         {
