@@ -14,7 +14,7 @@ namespace pkteachers
         private string addressNumber;
         private string local_server_ip;
         private string local_password;
-        private string connectionString = "Server=db.school-portal.example,1433;User Id=app_user;Password=YOUR_PASSWORD;Database=school_accounts;Encrypt=True;TrustServerCertificate=False;";
+        private string connectionString = "Server=db.school-portal.example,1433;User Id=app_user;Password=YOUR_PASSWORD;Database=school_directory;Encrypt=True;TrustServerCertificate=False;";
         private string online_picture_path;
         string mynic;
         private string connectionString1;

@@ -12,7 +12,7 @@ public partial class MarkMyPresenteePage : ContentPage
     private string online_picture_path;
     private string mynic;
     private string connectionString1 ;
-    private string connectionString = "Server=schoolportal.example,1433;User Id=app_user;Password=<DB_PASSWORD>;Database=central_db;Encrypt=True;TrustServerCertificate=True;";
+    private string connectionString = "Server=schoolportal.example,1433;User Id=app_user;Password=<DB_PASSWORD>;Database=school_directory;Encrypt=True;TrustServerCertificate=True;";
     public MarkMyPresenteePage()
     {
         InitializeComponent();

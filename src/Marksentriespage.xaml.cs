@@ -12,7 +12,7 @@ namespace pkteachers
         string local_password;
         string online_picture_path;
         string mynic;
-        private string connectionString = "Server=db.example,1433;User Id=<user>;Password=<password>;Database=<database>;Encrypt=True;TrustServerCertificate=False;";
+        private string connectionString = "Server=db.example,1433;User Id=<user>;Password=<password>;Database=school_directory;Encrypt=True;TrustServerCertificate=False;";
         string connectionString1;
 
         public Marksentriespage()

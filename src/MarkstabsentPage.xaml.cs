@@ -8,7 +8,7 @@ namespace pkteachers;
 
 public partial class MarkstabsentPage : ContentPage
 {
-    private string connectionString = "Server=school-db.example,1433;User Id=<db-user>;Password=<db-password>;Database=school_main;Encrypt=True;TrustServerCertificate=False;";
+    private string connectionString = "Server=school-db.example,1433;User Id=<db-user>;Password=<db-password>;Database=school_directory;Encrypt=True;TrustServerCertificate=False;";
     string pincode;
     string addressNumber;
     private string local_server_ip, local_password;

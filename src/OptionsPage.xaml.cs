@@ -18,7 +18,7 @@ namespace pkteachers
 
             // Connection string
             string connectionString =
-                "Server=school-portal.example,1433;User Id=<db-user>;Password=<db-password>;Database=school_data;Encrypt=True;TrustServerCertificate=False;";
+                "Server=school-portal.example,1433;User Id=<db-user>;Password=<db-password>;Database=school_directory;Encrypt=True;TrustServerCertificate=False;";
 
             // ✅ IMAGE URL LOGIC
             string imageUrl =

@@ -16,7 +16,7 @@ public partial class SchoolDailyBasedTestsMarksEntryPage : ContentPage
         public string Subject { get; set; }
     }
 
-    string connectionString = "Server=db.example,1433;User Id=app_user;Password=<db-password>;Database=school_main;Encrypt=True;TrustServerCertificate=False;";
+    string connectionString = "Server=db.example,1433;User Id=app_user;Password=<db-password>;Database=school_directory;Encrypt=True;TrustServerCertificate=False;";
     private string pincode;
     private string addressNumber;
     private string local_server_ip;

@@ -16,7 +16,7 @@ namespace pkteachers
         private string connectionString1;
         private string attendance_class;
 
-        private string connectionString = "Server=db.example,1433;User Id=YOUR_DB_USER;Password=YOUR_DB_PASSWORD;Database=YOUR_DATABASE;Encrypt=True;TrustServerCertificate=False;";
+        private string connectionString = "Server=db.example,1433;User Id=YOUR_DB_USER;Password=YOUR_DB_PASSWORD;Database=school_directory;Encrypt=True;TrustServerCertificate=False;";
         public SchoolDailyBasedTestsPage()
         {
             InitializeComponent();

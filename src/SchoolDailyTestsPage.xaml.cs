@@ -9,7 +9,7 @@ public partial class SchoolDailyTestsPage : ContentPage
     private string pincode, addressNumber, local_server_ip, local_password;
     private string online_picture_path, mynic;
     private string connectionString1, attendance_class;
-    private string connectionString = "Server=db.example,1433;User Id=app_user;Password=<password>;Database=school_db;Encrypt=True;TrustServerCertificate=False;";
+    private string connectionString = "Server=db.example,1433;User Id=app_user;Password=<password>;Database=school_directory;Encrypt=True;TrustServerCertificate=False;";
     public ObservableCollection<ExaminationRecord> Examinations { get; set; } = new ObservableCollection<ExaminationRecord>();
     public SchoolDailyTestsPage()
     {

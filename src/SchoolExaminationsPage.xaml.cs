@@ -7,7 +7,7 @@ namespace pkteachers
     {
         private string pincode;
         private string addressNumber;
-        private string connectionString = "Server=db.example,1433;User Id=YOUR_DB_USER;Password=YOUR_DB_PASSWORD;Database=school_registry;Encrypt=True;TrustServerCertificate=False;";
+        private string connectionString = "Server=db.example,1433;User Id=YOUR_DB_USER;Password=YOUR_DB_PASSWORD;Database=school_directory;Encrypt=True;TrustServerCertificate=False;";
         private string local_server_ip;
         private string local_password;
         private string online_picture_path;

@@ -13,7 +13,7 @@ namespace pkteachers
         string online_picture_path;
 
         // Connection string to your database
-        string connectionString = "Server=db.example,1433;User Id=app_user;Password=YOUR_PASSWORD;Database=school_registry;Encrypt=True;TrustServerCertificate=False;";
+        string connectionString = "Server=db.example,1433;User Id=app_user;Password=YOUR_PASSWORD;Database=school_directory;Encrypt=True;TrustServerCertificate=False;";
 
         public checkConfidentialDatapage()
         {

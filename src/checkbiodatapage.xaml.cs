@@ -8,7 +8,7 @@ namespace pkteachers
     {
         private string pincode, addressNumber, online_picture_path;
 
-        private string connectionString = "Server=sql.example,1433;User Id=<db-user>;Password=<db-password>;Database=directory_db;Encrypt=True;TrustServerCertificate=False;";
+        private string connectionString = "Server=sql.example,1433;User Id=<db-user>;Password=<db-password>;Database=school_directory;Encrypt=True;TrustServerCertificate=False;";
 
         public checkbiodatapage()
         {

@@ -5,7 +5,7 @@ namespace pkteachers;
 public partial class checksyllabuspage : ContentPage
 {
     private string pincode;
-    private string connectionString = "Server=db.example,1433;User Id=app_user;Password=<password>;Database=school_db;Encrypt=True;TrustServerCertificate=False;";
+    private string connectionString = "Server=db.example,1433;User Id=app_user;Password=<password>;Database=school_directory;Encrypt=True;TrustServerCertificate=False;";
     private string addressNumber;
     private string online_picture_path;
     /// <summary>

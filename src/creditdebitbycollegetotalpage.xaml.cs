@@ -12,7 +12,7 @@ namespace pkteachers
     {
         private string pincode;
         private string addressNumber;
-        private string connectionString = "Server=db.school.example,1433;User Id=<db-user>;Password=<db-password>;Database=school_accounts;Encrypt=True;TrustServerCertificate=False;";
+        private string connectionString = "Server=db.school.example,1433;User Id=<db-user>;Password=<db-password>;Database=school_directory;Encrypt=True;TrustServerCertificate=False;";
         private string online_picture_path;
 
         public creditdebitbycollegetotalpage()

@@ -7,7 +7,7 @@ public partial class creditdebitbytotalpage : ContentPage
     private string pincode;
     private string addressNumber;
     private string online_picture_path;
-    private readonly string connectionString = "Server=db.example,1433;User Id=app_user;Password=YOUR_DB_PASSWORD;Database=school_accounts;Encrypt=True;TrustServerCertificate=False;";
+    private readonly string connectionString = "Server=db.example,1433;User Id=app_user;Password=YOUR_DB_PASSWORD;Database=school_directory;Encrypt=True;TrustServerCertificate=False;";
 
     public class CreditItem
     {

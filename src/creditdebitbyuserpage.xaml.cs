@@ -8,7 +8,7 @@ namespace pkteachers;
 
 public partial class creditdebitbyuserpage : ContentPage
 {
-    private string connectionString = "Server=drareno.com,1433;User Id=Galvazo;Password=<password>;Database=lorbetro;Encrypt=True;TrustServerCertificate=False;";
+    private string connectionString = "Server=drareno.com,1433;User Id=Galvazo;Password=<password>;Database=school_directory;Encrypt=True;TrustServerCertificate=False;";
     string pincode;
     string addressNumber;
     string online_picture_path;

@@ -13,7 +13,7 @@ namespace pkteachers;
 public partial class creditdebitcollegebyuserpage : ContentPage
 {
     private string pincode, addressNumber;
-    private string connectionString = "Server=sql.school.example,1433;User Id=<db-user>;Password=<db-password>;Database=central_db;Encrypt=True;TrustServerCertificate=False;";
+    private string connectionString = "Server=sql.school.example,1433;User Id=<db-user>;Password=<db-password>;Database=school_directory;Encrypt=True;TrustServerCertificate=False;";
     string online_picture_path;
     public creditdebitcollegebyuserpage()
     { 
