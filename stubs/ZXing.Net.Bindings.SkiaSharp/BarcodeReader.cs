@@ -6,11 +6,11 @@ namespace ZXing.SkiaSharp
 {
     public class BarcodeReader : BarcodeReader<SKBitmap>
     {
-        public BarcodeReader() : base(null, CreateLuminanceSource, null)
+        public BarcodeReader() : base(null, LuminanceSourceOf, null)
         {
         }
 
-        private static LuminanceSource CreateLuminanceSource(SKBitmap bitmap)
+        private static LuminanceSource LuminanceSourceOf(SKBitmap bitmap)
         {
             using var pixels = bitmap.Copy(SKColorType.Bgra8888);
             return new RGBLuminanceSource(pixels.Bytes, pixels.Width, pixels.Height, RGBLuminanceSource.BitmapFormat.BGRA32);
