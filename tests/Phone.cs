@@ -66,9 +66,10 @@ sealed class Phone : IDisposable
         return command.ExecuteScalar()?.ToString();
     }
 
-    /// <summary>Starts the app as the phone does; returns the first screen.</summary>
+    /// <summary>Starts the app as the phone does (closing the one started before); returns the first screen.</summary>
     public string Start()
     {
+        host?.Dispose();
         host = new Host.PhoneHost(output);
         return Run(host.Start);
     }
@@ -97,6 +98,14 @@ sealed class Phone : IDisposable
         var matches = Regex.Matches(Screen, @"\[(\d+)\] " + kind + ": " + Regex.Escape(text));
         Assert.True(matches.Count > skip, $"no {kind} '{text}' on the screen:\n{Screen}");
         return int.Parse(matches[skip].Groups[1].Value);
+    }
+
+    /// <summary>Shows the camera view on the screen the picture in this file.</summary>
+    public string Camera(string image)
+    {
+        var match = Regex.Match(Screen, @"\[(\d+)\] camera\n");
+        Assert.True(match.Success, $"no camera on the screen:\n{Screen}");
+        return Send($"camera {match.Groups[1].Value} {image}");
     }
 
     public string Tap(string text) => Send($"tap {Number("(?:button|tap)", text)}");
