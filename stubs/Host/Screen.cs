@@ -1,6 +1,6 @@
 // Stand-in for the phone platform: the display. It draws the shown page as text, its visible
 // controls in visual-tree order, and numbers every control that can be used so that commands
-// can name it. Lists (CollectionView, ListView) get one row per item, each row made from the
+// can name it. A CollectionView gets its header, then one row per item, each row made from the
 // item template with the item as its BindingContext, as a platform list would make it.
 using System.Runtime.CompilerServices;
 using System.Text;
@@ -46,9 +46,8 @@ sealed class Screen
                 Add(view, "tap", string.Join(" ", LabelsIn(view)), enabled, row);
                 return;
             case Label label:
-                string labelText = TextOf(label);
-                if (!string.IsNullOrEmpty(labelText))
-                    Put(labelText, row);
+                if (!string.IsNullOrEmpty(label.Text))
+                    Put(label.Text, row);
                 return;
             case Button button:
                 Add(button, "button", button.Text, enabled, row);
@@ -75,14 +74,9 @@ sealed class Screen
             case CameraBarcodeReaderView camera:
                 Add(camera, "camera", null, enabled, row);
                 return;
-            case ItemsView itemsView:
-                Rows(itemsView, itemsView.ItemsSource, itemsView.ItemTemplate, (itemsView as StructuredItemsView)?.Header, (itemsView as StructuredItemsView)?.Footer, enabled);
+            case CollectionView list:
+                Rows(list, enabled);
                 return;
-#pragma warning disable CS0618 // ListView is obsolete, but a page may still use it.
-            case ListView listView:
-                Rows(listView, listView.ItemsSource, listView.ItemTemplate, listView.Header, listView.Footer, enabled);
-                return;
-#pragma warning restore CS0618
         }
 
         foreach (var child in ((IVisualTreeElement)element).GetVisualChildren())
@@ -92,31 +86,18 @@ sealed class Screen
         }
     }
 
-    void Rows(Element list, System.Collections.IEnumerable items, DataTemplate template, object header, object footer, bool enabled)
+    void Rows(CollectionView list, bool enabled)
     {
-        Extra(header, enabled);
-        if (items != null)
+        if (list.Header is Element header)
+            Walk(header, enabled, null);
+        if (list.ItemsSource == null)
+            return;
+        foreach (var item in list.ItemsSource)
         {
-            foreach (var item in items)
-            {
-                var row = new List<string>();
-                var view = itemViews.Get(list, template, item);
-                if (view == null)
-                    row.Add(item?.ToString() ?? "");
-                else
-                    Walk(view, enabled, row);
-                text.AppendLine("  - " + string.Join(" | ", row));
-            }
+            var row = new List<string>();
+            Walk(itemViews.Get(list, list.ItemTemplate, item), enabled, row);
+            text.AppendLine("  - " + string.Join(" | ", row));
         }
-        Extra(footer, enabled);
-    }
-
-    void Extra(object headerOrFooter, bool enabled)
-    {
-        if (headerOrFooter is Element element)
-            Walk(element, enabled, null);
-        else if (headerOrFooter != null)
-            Put(headerOrFooter.ToString(), null);
     }
 
     void Add(View view, string kind, string value, bool enabled, List<string> row)
@@ -138,13 +119,6 @@ sealed class Screen
             text.AppendLine(line);
     }
 
-    static string TextOf(Label label)
-    {
-        if (label.FormattedText != null)
-            return string.Concat(label.FormattedText.Spans.Select(s => s.Text));
-        return label.Text;
-    }
-
     static IEnumerable<string> LabelsIn(Element element)
     {
         foreach (var child in ((IVisualTreeElement)element).GetVisualChildren())
@@ -153,9 +127,8 @@ sealed class Screen
                 continue;
             if (child is Label label)
             {
-                string labelText = TextOf(label);
-                if (!string.IsNullOrEmpty(labelText))
-                    yield return labelText;
+                if (!string.IsNullOrEmpty(label.Text))
+                    yield return label.Text;
             }
             else if (child is Element childElement)
             {
@@ -176,20 +149,13 @@ sealed class ItemViews
 
     public View Get(Element list, DataTemplate template, object item)
     {
-        if (template == null)
-            return null;
         var views = lists.GetValue(list, _ => new Dictionary<object, (DataTemplate, View)>(ReferenceEqualityComparer.Instance));
         object key = item ?? list;
         if (views.TryGetValue(key, out var made) && made.Template == template)
             return made.View;
 
-        var chosen = template is DataTemplateSelector selector ? selector.SelectTemplate(item, list) : template;
-        object content = chosen.CreateContent();
-        if (content is BindableObject bindable)
-            bindable.BindingContext = item;
-#pragma warning disable CS0618
-        var view = content as View ?? (content as ViewCell)?.View;
-#pragma warning restore CS0618
+        var view = (View)template.CreateContent();
+        view.BindingContext = item;
         views[key] = (template, view);
         return view;
     }
