@@ -119,7 +119,7 @@ namespace Microsoft.Data.SqlClient
 
         // DateTime as text that sorts as SQL Server compares datetimes: a date alone (midnight) as
         // yyyy-MM-dd, as a DATE column holds it, so that it equals that day; otherwise with its time.
-        // decimal as SQL Server writes it into a text column (its own scale); bool as 1 or 0.
+        // decimal as SQL Server writes it into a text column (its own scale).
         public static object ToSqliteValue(object value)
         {
             CultureInfo invariant = CultureInfo.InvariantCulture;
@@ -129,8 +129,6 @@ namespace Microsoft.Data.SqlClient
                     return date.TimeOfDay == TimeSpan.Zero ? date.ToString("yyyy-MM-dd", invariant) : date.ToString("yyyy-MM-dd HH:mm:ss.FFF", invariant);
                 case decimal number:
                     return number.ToString(invariant);
-                case bool flag:
-                    return flag ? 1 : 0;
                 default:
                     return value;
             }
