@@ -8,11 +8,17 @@ namespace Microsoft.Data.SqlClient
     {
         private readonly string commandText;
         private readonly SqlConnection connection;
+        private readonly SqlTransaction transaction;
 
         public SqlCommand(string cmdText, SqlConnection connection)
         {
             commandText = cmdText;
             this.connection = connection;
+        }
+
+        public SqlCommand(string cmdText, SqlConnection connection, SqlTransaction transaction) : this(cmdText, connection)
+        {
+            this.transaction = transaction;
         }
 
         public SqlParameterCollection Parameters { get; } = new SqlParameterCollection();
@@ -92,6 +98,7 @@ namespace Microsoft.Data.SqlClient
                 throw new InvalidOperationException(method + " requires an open and available Connection. The connection's current state is closed.");
             }
             SqliteCommand command = connection.Inner.CreateCommand();
+            command.Transaction = transaction?.Inner;
             command.CommandText = TSql.ToSqlite(commandText);
             foreach (KeyValuePair<string, object> parameter in Parameters.Items)
             {

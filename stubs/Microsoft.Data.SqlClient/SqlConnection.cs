@@ -81,6 +81,15 @@ namespace Microsoft.Data.SqlClient
             }
         }
 
+        public SqlTransaction BeginTransaction()
+        {
+            if (Inner == null)
+            {
+                throw new InvalidOperationException("BeginTransaction requires an open and available Connection. The connection's current state is closed.");
+            }
+            return new SqlTransaction(Inner.BeginTransaction());
+        }
+
         public void Dispose()
         {
             Inner?.Dispose();
