@@ -210,10 +210,11 @@ public partial class MarkstabsentPage : ContentPage
                         firstMeetingRawValue = checkResult?.ToString() ?? "Null"; // Handle NULL values
 
                         // An "X" in the 1st-meeting column marks the day as a holiday. The handler
-                        // then returns without an alert. Students earlier in the loop keep the
+                        // then says so and returns. Students earlier in the loop keep the
                         // updates already written to them, and later students are left untouched.
                         if (checkResult != null && checkResult.ToString() == "X")
                         {
+                            await DisplayAlert("Holiday", "The day is marked as a holiday by the institute.", "OK");
                             return; // Stop marking other students
                         }
                     }

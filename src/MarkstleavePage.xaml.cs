@@ -194,6 +194,7 @@ namespace pkteachers
                             firstMeetingRawValue = firstrawValue?.ToString() ?? "Null";
                             if (firstrawValue != null && firstrawValue.ToString() == "X")
                             {
+                                await DisplayAlert("Holiday", "The day is marked as a holiday by the institute.", "OK");
                                 return;
                             }
                         }

@@ -136,7 +136,7 @@ namespace pkteachers
 
         /// <summary>
         /// Writes the code into today's 1st and 2nd meeting of each ticked student. An 'X' (holiday)
-        /// in the 1st meeting stops the marking there, without a message, as on the sibling pages;
+        /// in the 1st meeting stops the marking there with the holiday message, as on the sibling pages;
         /// an 'X' in the 2nd meeting is kept.
         /// </summary>
         private async void OnMarkFullDay(object sender, EventArgs e)
@@ -155,6 +155,7 @@ namespace pkteachers
                         var firstRawValue = await ReadRegisterCellAsync(connection, columnName, student);
                         if (firstRawValue != null && firstRawValue.ToString() == "X")
                         {
+                            await DisplayAlert("Holiday", "The day is marked as a holiday by the institute.", "OK");
                             return;
                         }
                         var secondRawValue = await ReadRegisterCellAsync(connection, columnName2nd, student);

@@ -80,6 +80,15 @@ namespace pkteachers
             });
         }
 
+        protected override void OnAppearing()
+        {
+            base.OnAppearing();
+            // Coming back from the options page: scan again.
+            isProcessing = false;
+            barcodeReader.BarcodesDetected -= barcodeReader_BarcodesDetected;
+            barcodeReader.BarcodesDetected += barcodeReader_BarcodesDetected;
+        }
+
         protected override void OnDisappearing()
         {
             base.OnDisappearing();

@@ -214,7 +214,7 @@ public partial class checksyllabuspage : ContentPage
                                 // The viewer loads the document from onlineFilePath itself, so
                                 // that address has to be reachable from the viewer, not just from
                                 // the device.
-                                string viewerUrl = $"https://docs.google.com/gview?embedded=true&url={onlineFilePath}";
+                                string viewerUrl = $"https://docs.google.com/gview?embedded=true&url={Uri.EscapeDataString(onlineFilePath)}";
                                 // The indicator is turned on before the extension check. The
                                 // unsupported branch below must turn it off again because no
                                 // navigation will follow.

@@ -47,6 +47,10 @@ public class SignInTests
         Assert.StartsWith("== OptionsPage", LastScreen(screen));
         Assert.Contains("Green Valley School", screen);
 
+        // Back on the scan page, the camera scans again.
+        Assert.StartsWith("== ScanQRCodePage", LastScreen(phone.Send("back")));
+        Assert.StartsWith("== OptionsPage", LastScreen(phone.Camera(phone.QrImage(Phone.Card))));
+
         Assert.StartsWith("== OptionsPage", phone.Start());
     }
 

@@ -3,7 +3,7 @@ namespace Tests;
 /// <summary>Job 12: "Check Syllabus" shows the chosen class's syllabus file in the document viewer.</summary>
 public class SyllabusTests
 {
-    const string Viewer = "https://docs.google.com/gview?embedded=true&url=https://files.example/pincode_images/12345/syllabus/";
+    const string Viewer = "https://docs.google.com/gview?embedded=true&url=https%3A%2F%2Ffiles.example%2Fpincode_images%2F12345%2Fsyllabus%2F";
 
     static Phone OpenSyllabus(string rows)
     {
@@ -20,7 +20,7 @@ public class SyllabusTests
         using var phone = OpenSyllabus("('99999', '5A', 'other school.pdf'), ('12345', '5A', 'Grade 5 Math.pdf'), ('12345', '6B', NULL), ('99999', '7C', 'other.pdf')");
         Assert.Contains("picker:  | 5A, 6B\n", phone.Screen);
 
-        Assert.Contains($"web: {Viewer}Grade%205%20Math.pdf\n", phone.Pick("", "5A"));
+        Assert.Contains($"web: {Viewer}Grade%25205%2520Math.pdf\n", phone.Pick("", "5A"));
 
         string screen = phone.Pick("5A", "6B");
         Assert.Contains("No syllabus file available for this class.", screen);
