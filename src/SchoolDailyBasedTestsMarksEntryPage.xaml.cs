@@ -222,22 +222,26 @@ public partial class SchoolDailyBasedTestsMarksEntryPage : ContentPage
 
                 foreach (var record in Examinations)
                 {
-                    int subjectIndex = 1; // Start with exam_obt1
+                    int subjectIndex = 0; // 0 until the subject is found in the student's row
 
                     record.Subject = selectedSubject;
 
-                    // Check if the selected subject matches any value in exam_sub1 to exam_sub25 and set subjectIndex accordingly
+                    // Find the selected subject among this student's exam_sub1 to exam_sub25 and set subjectIndex accordingly
                     for (int i = 1; i <= 25; i++)
                     {
                         string examSubColumn = $"exam_sub{i}";
                         examSubColumn = examSubColumn.ToString().Trim().ToUpper();
-                        var dbSubject = await CheckExamSubjectAsync(examSubColumn);
+                        var dbSubject = await CheckExamSubjectAsync(examSubColumn, record.RollNumber);
                         dbSubject = dbSubject.ToString().Trim().ToUpper();
                         if (record.Subject == dbSubject)
                         {
                             subjectIndex = i;
                             break;
                         }
+                    }
+                    if (subjectIndex == 0)
+                    {
+                        throw new InvalidOperationException($"Subject {record.Subject} was not found for Roll Number: {record.RollNumber}");
                     }
 
                     string obtainMarksColumn = $"exam_obt{subjectIndex}";
@@ -287,11 +291,11 @@ public partial class SchoolDailyBasedTestsMarksEntryPage : ContentPage
         }
     }
 
-    private async Task<string> CheckExamSubjectAsync(string examSubColumn)
+    private async Task<string> CheckExamSubjectAsync(string examSubColumn, string rollNumber)
     {
         string connectionString = $"Server=db.example,1433;User Id=app_user;Password=<db-password>;Database={pincode}_myschool;Encrypt=True;TrustServerCertificate=False;";
 
-        string query = $"SELECT {examSubColumn} FROM daily_based_tests WHERE curr_class = @class";
+        string query = $"SELECT {examSubColumn} FROM daily_based_tests WHERE curr_class = @class AND roll_number = @rollNumber";
 
         try
         {
@@ -302,6 +306,7 @@ public partial class SchoolDailyBasedTestsMarksEntryPage : ContentPage
                 using (SqlCommand command = new SqlCommand(query, connection))
                 {
                     command.Parameters.AddWithValue("@class", selectedClass);
+                    command.Parameters.AddWithValue("@rollNumber", rollNumber);
 
                     using (SqlDataReader reader = await command.ExecuteReaderAsync())
                     {
@@ -316,9 +321,10 @@ public partial class SchoolDailyBasedTestsMarksEntryPage : ContentPage
         catch (Exception ex)
         {
             await DisplayAlert("Error", "Error checking subject: " + ex.Message, "OK");
+            throw;
         }
 
-        return string.Empty; // Return an empty string if no matching record is found or an error occurs
+        return string.Empty; // Return an empty string if no matching record is found
     }
 
     private async void OnUpdateNowButtonClicked(object sender, EventArgs e)

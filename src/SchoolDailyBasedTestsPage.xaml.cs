@@ -235,7 +235,7 @@ namespace pkteachers
                                 // Loop through subject fields and match with selected class
                                 for (int i = 1; i <= 20; i++)
                                 {
-                                    string classFieldValue = reader[$"class{i}"].ToString();
+                                    string classFieldValue = reader[$"class{i}"].ToString().Trim();
                                     string subjectFieldValue = reader[$"subject{i}"].ToString().Trim().ToUpper();
 
                                     if (classFieldValue == selectedClass && !string.IsNullOrEmpty(subjectFieldValue))

@@ -37,6 +37,40 @@ public class DailyBasedTestsTests
     }
 
     [Fact]
+    public void EachMarkGoesIntoTheStudentsOwnSubjectColumn()
+    {
+        using var phone = new Phone();
+        // Ali has Math in column 3, Sara in column 1 (her column 3 is Urdu and must stay empty).
+        Phone.Sql(Phone.School, "INSERT INTO daily_based_tests (roll_number, name, curr_class, exam_sub1, exam_sub2, exam_sub3) VALUES " +
+            "(1, 'Ali', '5A', 'English', 'Urdu', 'Math'), (2, 'Sara', '5A', 'Math', 'English', 'Urdu')");
+        Open(phone);
+        phone.Pick("", "5A");
+        phone.Pick("", "MATH", 1);
+        int total = phone.Number("entry");
+        phone.Send($"type {total} 50");
+        phone.Send($"type {total + 1} 20");
+        phone.Tap("Proceed to Marks Entry");
+        int first = phone.Number("entry");
+        phone.Send($"type {first} 35");
+        phone.Send($"type {first + 1} 12");
+        Assert.Contains("Examination records have been updated.", phone.Tap("Update Now"));
+
+        Assert.Equal("35", Obtained(1, "5A"));
+        Assert.Equal("12", Phone.Value(Phone.School, "SELECT exam_obt1 FROM daily_based_tests WHERE roll_number = 2"));
+        Assert.Equal("", Obtained(2, "5A"));
+    }
+
+    [Fact]
+    public void SubjectsOfAClassStoredWithSpacesAreOffered()
+    {
+        using var phone = new Phone();
+        // The teacher's Math class is stored as ' 5A ', the English one as '5A'.
+        Phone.Sql(Phone.Central, "UPDATE pincode_teacher_accounts SET class1 = ' 5A '");
+        Open(phone);
+        Assert.Contains("picker:  | MATH, ENGLISH\n", phone.Pick("", "5A"));
+    }
+
+    [Fact]
     public void ProceedingNeedsClassSubjectAndBothMarksAsNumbers()
     {
         using var phone = new Phone();
