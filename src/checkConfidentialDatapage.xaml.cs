@@ -167,6 +167,8 @@ namespace pkteachers
                 // Handle any errors (e.g., show an alert)
                 MainThread.BeginInvokeOnMainThread(async () =>
                 {
+                    CreditFrametotal.IsEnabled = CreditFrameuser.IsEnabled = CreditFramecollegetotal.IsEnabled = CreditFramecollegeuser.IsEnabled = false;
+                    CreditFrametotal.Opacity = CreditFrameuser.Opacity = CreditFramecollegetotal.Opacity = CreditFramecollegeuser.Opacity = 0.5;
                     await DisplayAlert("Error", "Database error: " + ex.Message, "OK");
                 });
             }

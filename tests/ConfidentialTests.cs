@@ -68,6 +68,15 @@ public class ConfidentialTests
     }
 
     [Fact]
+    public void TheTilesStayDisabledWhenTheAdminCheckFails()
+    {
+        using var phone = new Phone();
+        phone.SignIn();
+        Phone.Sql(Phone.School, "DROP TABLE teacher_accounts");
+        Assert.Contains(Tiles.Replace("\n", " (disabled)\n"), phone.Tap("Confidential Data"));
+    }
+
+    [Fact]
     public void SchoolByTotalSumsEachHeadAndTheTotalsFromTheFromDayToTheToDay()
     {
         using var phone = OpenAsAdmin("School Credit/Debit By Total");
