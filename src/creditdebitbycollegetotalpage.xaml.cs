@@ -114,14 +114,14 @@ namespace pkteachers
                 LoadingOverlay.IsVisible = true;
                 await System.Threading.Tasks.Task.Delay(100); // Let the UI update
 
-                await System.Threading.Tasks.Task.Run(() =>
+                await System.Threading.Tasks.Task.Run(async () =>
                 {
-                    MainThread.BeginInvokeOnMainThread(() =>
+                    await MainThread.InvokeOnMainThreadAsync(() =>
                     {
                         LoadCreditData();
                     });
 
-                    MainThread.BeginInvokeOnMainThread(() =>
+                    await MainThread.InvokeOnMainThreadAsync(() =>
                     {
                         LoadDebitData();
                     });
@@ -167,7 +167,7 @@ namespace pkteachers
                              WHERE [date_created] >= @FromDate 
                                AND [date_created] <= @ToDate 
                                AND ISNUMERIC(credit) = 1 
-                               AND CAST(credit AS float) > 0
+                               AND TRY_CAST(credit AS float) > 0
                              ORDER BY head_name";
 
                     using (SqlCommand cmd = new SqlCommand(query, conn))
@@ -185,12 +185,12 @@ namespace pkteachers
                                 {
                                     sumConn.Open();
 
-                                    string sumQuery = @"SELECT SUM(CAST(credit AS float)) 
+                                    string sumQuery = @"SELECT SUM(TRY_CAST(credit AS float)) 
                                                 FROM ledger_college 
                                                 WHERE [date_created] >= @FromDate 
                                                   AND [date_created] <= @ToDate 
                                                   AND ISNUMERIC(credit) = 1 
-                                                  AND CAST(credit AS float) > 0 
+                                                  AND TRY_CAST(credit AS float) > 0 
                                                   AND head_name = @HeadName";
 
                                     using (SqlCommand sumCmd = new SqlCommand(sumQuery, sumConn))
@@ -253,7 +253,7 @@ namespace pkteachers
                              WHERE [date_created] >= @FromDate 
                                AND [date_created] <= @ToDate 
                                AND ISNUMERIC(debit) = 1 
-                               AND CAST(debit AS float) > 0
+                               AND TRY_CAST(debit AS float) > 0
                              ORDER BY head_name";
 
                     using (SqlCommand cmd = new SqlCommand(query, conn))
@@ -271,12 +271,12 @@ namespace pkteachers
                                 {
                                     sumConn.Open();
 
-                                    string sumQuery = @"SELECT SUM(CAST(debit AS float)) 
+                                    string sumQuery = @"SELECT SUM(TRY_CAST(debit AS float)) 
                                                 FROM ledger_college 
                                                 WHERE [date_created] >= @FromDate 
                                                   AND [date_created] <= @ToDate 
                                                   AND ISNUMERIC(debit) = 1
-                                                  AND CAST(debit AS float) > 0 
+                                                  AND TRY_CAST(debit AS float) > 0 
                                                   AND head_name = @HeadName";
 
                                     using (SqlCommand sumCmd = new SqlCommand(sumQuery, sumConn))

@@ -115,11 +115,11 @@ public partial class creditdebitbytotalpage : ContentPage
 
             await Task.Delay(100); // Let the spinner render
 
-            await Task.Run(() =>
+            await Task.Run(async () =>
             {
                 // Background logic
-                MainThread.BeginInvokeOnMainThread(() => LoadCreditData());
-                MainThread.BeginInvokeOnMainThread(() => LoadDebitData());
+                await MainThread.InvokeOnMainThreadAsync(() => LoadCreditData());
+                await MainThread.InvokeOnMainThreadAsync(() => LoadDebitData());
             });
         }
         catch (Exception ex)
@@ -152,7 +152,7 @@ public partial class creditdebitbytotalpage : ContentPage
                              WHERE [date_created] >= @FromDate 
                                AND [date_created] <= @ToDate 
                                AND ISNUMERIC(credit) = 1 
-                               AND CAST(credit AS float) > 0
+                               AND TRY_CAST(credit AS float) > 0
                              ORDER BY head_name";
 
                 using (SqlCommand command = new SqlCommand(query, connection))
@@ -170,12 +170,12 @@ public partial class creditdebitbytotalpage : ContentPage
                             {
                                 connection2.Open();
 
-                                string query2 = @"SELECT SUM(CAST(credit AS float)) 
+                                string query2 = @"SELECT SUM(TRY_CAST(credit AS float)) 
                                                 FROM ledger 
                                                 WHERE [date_created] >= @FromDate 
                                                   AND [date_created] <= @ToDate 
                                                   AND ISNUMERIC(credit) = 1 
-                                                  AND CAST(credit AS float) > 0 
+                                                  AND TRY_CAST(credit AS float) > 0 
                                                   AND head_name = @HeadName";
 
                                 using (SqlCommand command2 = new SqlCommand(query2, connection2))
@@ -237,7 +237,7 @@ public partial class creditdebitbytotalpage : ContentPage
                              WHERE [date_created] >= @FromDate 
                                AND [date_created] <= @ToDate 
                                AND ISNUMERIC(debit) = 1 
-                               AND CAST(debit AS float) > 0
+                               AND TRY_CAST(debit AS float) > 0
                              ORDER BY head_name";
 
                 using (SqlCommand command = new SqlCommand(query, connection))
@@ -255,12 +255,12 @@ public partial class creditdebitbytotalpage : ContentPage
                             {
                                 connection2.Open();
 
-                                string query2 = @"SELECT SUM(CAST(debit AS float)) 
+                                string query2 = @"SELECT SUM(TRY_CAST(debit AS float)) 
                                                 FROM ledger 
                                                 WHERE [date_created] >= @FromDate 
                                                   AND [date_created] <= @ToDate 
                                                   AND ISNUMERIC(debit) = 1
-                                                  AND CAST(debit AS float) > 0 
+                                                  AND TRY_CAST(debit AS float) > 0 
                                                   AND head_name = @HeadName";
 
                                 using (SqlCommand command2 = new SqlCommand(query2, connection2))

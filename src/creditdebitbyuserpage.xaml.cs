@@ -105,13 +105,13 @@ public partial class creditdebitbyuserpage : ContentPage
             LoadingOverlay.IsVisible = true;
             await Task.Delay(100);
 
-            await Task.Run(() =>
+            await Task.Run(async () =>
             {
-                Microsoft.Maui.ApplicationModel.MainThread.BeginInvokeOnMainThread(() =>
+                await Microsoft.Maui.ApplicationModel.MainThread.InvokeOnMainThreadAsync(() =>
                 {
                     LoadCreditData();
                 });
-                Microsoft.Maui.ApplicationModel.MainThread.BeginInvokeOnMainThread(() =>
+                await Microsoft.Maui.ApplicationModel.MainThread.InvokeOnMainThreadAsync(() =>
                 {
                     LoadDebitData();
                 });
@@ -158,7 +158,7 @@ FROM ledger
 WHERE [date_created] >= @FromDate 
   AND [date_created] <= @ToDate 
   AND ISNUMERIC(credit) = 1 
-  AND CAST(credit AS float) > 0
+  AND TRY_CAST(credit AS float) > 0
   AND (
       folio LIKE @UpperPrefix + '%' 
       OR folio LIKE @LowerPrefix + '%'
@@ -182,12 +182,12 @@ ORDER BY head_name;";
                             using (SqlConnection innerConn = new SqlConnection(connString))
                             {
                                 innerConn.Open();
-                                string sumQuery = @"SELECT SUM(CAST(credit AS float)) 
+                                string sumQuery = @"SELECT SUM(TRY_CAST(credit AS float)) 
                     FROM ledger 
                     WHERE [date_created] >= @FromDate 
                       AND [date_created] <= @ToDate 
                       AND ISNUMERIC(credit) = 1 
-                      AND CAST(credit AS float) > 0 
+                      AND TRY_CAST(credit AS float) > 0 
                       AND head_name = @HeadName
                       AND (
                           folio LIKE @UpperPrefix + '%' 
@@ -255,7 +255,7 @@ ORDER BY head_name;";
                              WHERE [date_created] >= @FromDate 
                                AND [date_created] <= @ToDate 
                                AND ISNUMERIC(debit) = 1 
-                               AND CAST(debit AS float) > 0
+                               AND TRY_CAST(debit AS float) > 0
 AND (
       folio LIKE @UpperPrefix + '%' 
       OR folio LIKE @LowerPrefix + '%'
@@ -279,12 +279,12 @@ AND (
                             {
                                 innerConn.Open();
 
-                                string sumQuery = @"SELECT SUM(CAST(debit AS float)) 
+                                string sumQuery = @"SELECT SUM(TRY_CAST(debit AS float)) 
                                                 FROM ledger 
                                                 WHERE [date_created] >= @FromDate 
                                                   AND [date_created] <= @ToDate 
                                                   AND ISNUMERIC(debit) = 1
-                                                  AND CAST(debit AS float) > 0 
+                                                  AND TRY_CAST(debit AS float) > 0 
                                                   AND head_name = @HeadName AND(
                           folio LIKE @UpperPrefix + '%'
                           OR folio LIKE @LowerPrefix + '%'

@@ -113,14 +113,14 @@ public partial class creditdebitcollegebyuserpage : ContentPage
             LoadingOverlay.IsVisible = true;
             await Task.Delay(100);
 
-            // Both loads are posted to the main thread because they read the pickers and set
-            // ItemsSource. Task.Run returns once they are queued, not once they have run, so the
-            // finally block can hide the overlay before the lists are filled.
-            await Task.Run(() =>
+            // Both loads run on the main thread because they read the pickers and set
+            // ItemsSource. Task.Run returns once they have run, so the finally block hides the
+            // overlay after the lists are filled.
+            await Task.Run(async () =>
             {
-                MainThread.BeginInvokeOnMainThread(() => 
+                await MainThread.InvokeOnMainThreadAsync(() => 
                 LoadCreditData());
-                MainThread.BeginInvokeOnMainThread(() => 
+                await MainThread.InvokeOnMainThreadAsync(() => 
                 LoadDebitData());
             });
         }
@@ -173,7 +173,7 @@ FROM ledger_college
 WHERE [date_created] >= @FromDate 
   AND [date_created] <= @ToDate 
   AND ISNUMERIC(credit) = 1 
-  AND CAST(credit AS float) > 0
+  AND TRY_CAST(credit AS float) > 0
   AND (
       folio LIKE @UpperPrefix + '%' 
       OR folio LIKE @LowerPrefix + '%'
@@ -198,12 +198,12 @@ ORDER BY head_name;";
                             {
                                 conn2.Open();
 
-                                string sumQuery = @"SELECT SUM(CAST(credit AS float)) 
+                                string sumQuery = @"SELECT SUM(TRY_CAST(credit AS float)) 
                     FROM ledger_college 
                     WHERE [date_created] >= @FromDate 
                       AND [date_created] <= @ToDate 
                       AND ISNUMERIC(credit) = 1 
-                      AND CAST(credit AS float) > 0 
+                      AND TRY_CAST(credit AS float) > 0 
                       AND head_name = @HeadName
                       AND (
                           folio LIKE @UpperPrefix + '%' 
@@ -282,7 +282,7 @@ ORDER BY head_name;";
                              WHERE [date_created] >= @FromDate 
                                AND [date_created] <= @ToDate 
                                AND ISNUMERIC(debit) = 1 
-                               AND CAST(debit AS float) > 0
+                               AND TRY_CAST(debit AS float) > 0
 AND (
       folio LIKE @UpperPrefix + '%' 
       OR folio LIKE @LowerPrefix + '%'
@@ -306,12 +306,12 @@ AND (
                             {
                                 conn2.Open();
 
-                                string sumQuery = @"SELECT SUM(CAST(debit AS float)) 
+                                string sumQuery = @"SELECT SUM(TRY_CAST(debit AS float)) 
                                                 FROM ledger_college 
                                                 WHERE [date_created] >= @FromDate 
                                                   AND [date_created] <= @ToDate 
                                                   AND ISNUMERIC(debit) = 1
-                                                  AND CAST(debit AS float) > 0 
+                                                  AND TRY_CAST(debit AS float) > 0 
                                                   AND head_name = @HeadName AND(
                           folio LIKE @UpperPrefix + '%'
                           OR folio LIKE @LowerPrefix + '%'

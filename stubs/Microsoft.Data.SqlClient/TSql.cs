@@ -4,7 +4,8 @@
 // string literal joins strings (||); in CREATE and ALTER TABLE, INT IDENTITY(1,1) [PRIMARY KEY] becomes
 // INTEGER PRIMARY KEY AUTOINCREMENT, and each text column (CHAR, VARCHAR, NCHAR, NVARCHAR, TEXT, NTEXT,
 // with (n) or (MAX)) gets SqlConnection's case-blind collation, so that =, ORDER BY, GROUP BY and DISTINCT
-// on it ignore case as under SQL Server's default collation.
+// on it ignore case as under SQL Server's default collation; TRY_CAST becomes CAST, which in SQLite never fails
+// (text that is no number gives 0, where SQL Server's TRY_CAST gives NULL).
 // Taken by SQLite as they are: [bracketed] names, CAST(x AS float), the other T-SQL type names, comments.
 // ISNUMERIC is added by SqlConnection.
 using System.Globalization;
@@ -90,6 +91,11 @@ namespace Microsoft.Data.SqlClient
                         i = close;
                     }
                     output.Add(" COLLATE " + SqlConnection.Collation);
+                    continue;
+                }
+                else if (Is(token, "TRY_CAST") && nextToken == "(")
+                {
+                    output.Add("CAST");
                     continue;
                 }
                 else if (token == "+" && (previous.StartsWith('\'') || nextToken.StartsWith('\'')))
