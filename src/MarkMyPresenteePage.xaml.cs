@@ -102,7 +102,10 @@ public partial class MarkMyPresenteePage : ContentPage
                             FatherLabel.Text = reader["father"].ToString();
                             AddressLabel.Text = reader["address"].ToString();
                             DesignationLabel.Text = reader["designation"].ToString();
-                            CircularImage.Source = ImageSource.FromUri(new Uri(online_picture_path));
+                            if (Uri.TryCreate(online_picture_path, UriKind.Absolute, out Uri pictureUri))
+                            {
+                                CircularImage.Source = ImageSource.FromUri(pictureUri);
+                            }
                             mynic = reader["nic"].ToString();
                             GlobalData globalData = GlobalData.Instance;
 
@@ -229,10 +232,10 @@ public partial class MarkMyPresenteePage : ContentPage
                             string departureCol = $"{today}_departure";
 
                             // Fetch values and assign to labels
-                            FirstMtgLabel.Text = reader[firstCol]?.ToString() ?? "N";
-                            SecondMtgLabel.Text = reader[secondCol]?.ToString() ?? "N";
-                            ArrivalTimeLabel.Text = reader[arrivalCol]?.ToString() ?? "N";
-                            DepartureTimeLabel.Text = reader[departureCol]?.ToString() ?? "N";
+                            FirstMtgLabel.Text = reader[firstCol] is DBNull ? "N" : reader[firstCol].ToString();
+                            SecondMtgLabel.Text = reader[secondCol] is DBNull ? "N" : reader[secondCol].ToString();
+                            ArrivalTimeLabel.Text = reader[arrivalCol] is DBNull ? "N" : reader[arrivalCol].ToString();
+                            DepartureTimeLabel.Text = reader[departureCol] is DBNull ? "N" : reader[departureCol].ToString();
                         }
                     }
                 }
@@ -307,6 +310,11 @@ public partial class MarkMyPresenteePage : ContentPage
                     checkArrivalCommand.Parameters.AddWithValue("@Nic", mynic);
                     object currentArrivalTime = checkArrivalCommand.ExecuteScalar();
 
+                    if (currentArrivalTime == null)
+                    {
+                        await DisplayAlert("Error", "No record found for the provided NIC.", "OK");
+                        return;
+                    }
                     if (currentArrivalTime != DBNull.Value && !string.IsNullOrEmpty(currentArrivalTime.ToString()))
                     {
                         await DisplayAlert("Alert", "Arrival already marked. Update not allowed.", "OK");

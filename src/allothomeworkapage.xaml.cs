@@ -88,7 +88,10 @@ namespace pkteachers
                                 pic_path = pic_path.Replace("\\", "/");
 
                                 // Set the image source
-                                DynamicImage.Source = ImageSource.FromUri(new Uri(pic_path));
+                                if (Uri.TryCreate(pic_path, UriKind.Absolute, out Uri picUri))
+                                {
+                                    DynamicImage.Source = ImageSource.FromUri(picUri);
+                                }
 								teacherName = reader["name"].ToString();
                             }
                             else
@@ -256,6 +259,7 @@ namespace pkteachers
         }
         async Task LoadHomeworkAsync(string selectedClass, string selectedSubject, string pincode)
         {
+            myserial = 0;
             try
             {
                 using (SqlConnection connection = new SqlConnection(connectionString))

@@ -105,7 +105,10 @@ namespace pkteachers
                                 packageName = packageName.Replace(@"\", "/");
 
                                 // Set the image source using the modified path
-                                DynamicImage.Source = ImageSource.FromUri(new Uri(packageName));
+                                if (Uri.TryCreate(packageName, UriKind.Absolute, out Uri pictureUri))
+                                {
+                                    DynamicImage.Source = ImageSource.FromUri(pictureUri);
+                                }
 
                                 NameLabel.Text = reader["name"].ToString();
                                 fatherLabel.Text = reader["father"].ToString();

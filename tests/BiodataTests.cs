@@ -26,4 +26,16 @@ public class BiodataTests
         };
         Assert.Contains("Green Valley School\n" + string.Join("\n", shown) + "\n", screen);
     }
+
+    // A teacher without a picture (empty picture_path) still sees the fields of the record.
+    [Fact]
+    public void BiodataWithoutPictureShowsTheFields()
+    {
+        using var phone = new Phone();
+        Phone.Sql(Phone.School, "UPDATE teacher_accounts SET picture_path = '', blood_group = 'B+' WHERE number = '7'");
+        phone.SignIn();
+        string screen = phone.Tap("Check Biodata");
+        Assert.Contains("Green Valley School\nName:\nAmina Khan\nFather's name:\nRashid Khan\n", screen);
+        Assert.Contains("Blood Group:\nB+\n", screen);
+    }
 }

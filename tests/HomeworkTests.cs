@@ -66,6 +66,46 @@ public class HomeworkTests
         Assert.Equal("2", Count());
     }
 
+    // A teacher without a picture (empty picture_path) still has the name stored with the homework.
+    [Fact]
+    public void HomeworkOfATeacherWithoutPictureKeepsTheTeachersName()
+    {
+        using var phone = new Phone();
+        Phone.Sql(Phone.School, "UPDATE teacher_accounts SET picture_path = '' WHERE number = '7'");
+        phone.SignIn();
+        phone.Tap("Allot Homework");
+        phone.Pick("", "5A");
+        phone.Pick("", "Math", 1);
+        Type(phone, "Read chapter 2");
+        Assert.Contains("Homework has been successfully submitted.", phone.Tap("✅ Submit"));
+        phone.Send("no");
+        Assert.Equal("Amina Khan", Row("teacher"));
+    }
+
+    // When loading the homework of a newly chosen class fails (the table is out of reach for a moment),
+    // the serial found for the previous class is not kept: the submit inserts, the other row stays.
+    [Fact]
+    public void FailedLoadAfterClassChangeDoesNotOverwriteThePreviousClassHomework()
+    {
+        using var phone = new Phone();
+        Phone.Sql(Phone.School, "UPDATE teacher_accounts SET class4 = '6B', subject4 = 'Science' WHERE number = '7'");
+        Phone.Sql(Phone.Central, "INSERT INTO pincode_homework (pincode, teacher, curr_class, subject, homework, [date]) " +
+            "VALUES ('12345', 'Amina Khan', '5A', 'English', 'Essay on spring', @date)", ("@date", Today));
+        phone.SignIn();
+        phone.Tap("Allot Homework");
+        phone.Pick("", "5A");
+        Assert.Contains("editor: Essay on spring", phone.Pick("", "English", 1));
+        Phone.Sql(Phone.Central, "ALTER TABLE pincode_homework RENAME TO pincode_homework_away");
+        Assert.Contains("SQL Error", phone.Pick("", "6B"));
+        Phone.Sql(Phone.Central, "ALTER TABLE pincode_homework_away RENAME TO pincode_homework");
+
+        Type(phone, "Plants worksheet");
+        Assert.Contains("Homework has been successfully submitted.", phone.Tap("✅ Submit"));
+        phone.Send("no");
+        Assert.Equal("Essay on spring", Phone.Value(Phone.Central, "SELECT homework FROM pincode_homework WHERE serial = 1"));
+        Assert.Equal("2", Count());
+    }
+
     static void Type(Phone phone, string text) => phone.Send($"type {phone.Number("editor")} {text}");
 
     static string Count() => Phone.Value(Phone.Central, "SELECT COUNT(*) FROM pincode_homework");

@@ -60,6 +60,20 @@ public class PresenceTests
         Assert.Null(Cell($"{day}_2nd", 2));
     }
 
+    // A teacher without a picture (empty picture_path) still marks arrival on the register row of the nic.
+    [Fact]
+    public void ArrivalWithoutPictureMarksTheRegister()
+    {
+        int day = DateTime.Now.Day;
+        using var phone = new Phone();
+        Phone.Sql(Phone.Central, "UPDATE pincode_teacher_accounts SET picture_path = '' WHERE number = '7'");
+        Register(Nic);
+        phone.SignIn();
+        phone.Tap("Mark Me!");
+        Assert.DoesNotContain("alert:", phone.Tap("Mark My Arrival"));
+        Assert.Equal("P", Cell($"{day}_1st", 1));
+    }
+
     static void Register(string nic) => Phone.Sql(Phone.Local, "INSERT INTO staff_register (nic) VALUES (@nic)", ("@nic", nic));
 
     static string Cell(string column, int serial) =>
