@@ -12,7 +12,7 @@ public partial class MarkMyPresenteePage : ContentPage
     private string online_picture_path;
     private string mynic;
     private string connectionString1 ;
-    private string connectionString = "Server=schoolportal.example,1433;User Id=app_user;Password=<DB_PASSWORD>;Database=school_directory;Encrypt=True;TrustServerCertificate=True;";
+    private string connectionString = "Server=schoolportal.example,1433;User Id=app_user;Password=<DB_PASSWORD>;Database=school_directory;Encrypt=True;TrustServerCertificate=False;";
     public MarkMyPresenteePage()
     {
         InitializeComponent();
@@ -73,7 +73,7 @@ public partial class MarkMyPresenteePage : ContentPage
                 string ip_address = local_server_ip;
 
                 // Adjust connection string as per actual DB
-                connectionString1= $"Server=schoolportal.example,1433;User Id=app_user;Password=<DB_PASSWORD>;Database={pincode}_myschool;Encrypt=True;TrustServerCertificate=True;";
+                connectionString1= $"Server=schoolportal.example,1433;User Id=app_user;Password=<DB_PASSWORD>;Database={pincode}_myschool;Encrypt=True;TrustServerCertificate=False;";
             using (SqlConnection connection = new SqlConnection(connectionString1))
             {
                 connection.Open();
