@@ -210,13 +210,15 @@ namespace pkteachers
 
         private async void OnClassPickerSelectedIndexChanged(object sender, EventArgs e)
         {
+            int subjectIndex = SubjectPicker.SelectedIndex;
             if (ClassPicker.SelectedIndex != -1)
             {
                 string selectedClass = ClassPicker.SelectedItem.ToString();
                 await PopulateSubjectPickerAsync(selectedClass,addressNumber,pincode);
 
             }
-            if(SubjectPicker.SelectedItem != null)
+            // A changed subject index has already reloaded the data through the subject picker's handler.
+            if(ClassPicker.SelectedIndex != -1 && SubjectPicker.SelectedItem != null && SubjectPicker.SelectedIndex == subjectIndex)
             {
                 string selectedColumn = SubjectPicker.SelectedItem.ToString().ToUpper();
                 LoadData();
@@ -319,6 +321,7 @@ namespace pkteachers
 
             Examinations.Clear();
             bool isObtainMarksGreaterThanZero = false;
+            bool subjectMissing = false;
 
             try
             {
@@ -369,7 +372,7 @@ namespace pkteachers
                                 }
                                 if (!subjectefound)
                                 {
-                                    await Shell.Current.DisplayAlert("Error", "Please check your subject name or its spelling in the test examination of the College.", "OK");
+                                    subjectMissing = true;
                                 }
 
                                 if (oralMarks != null || writtenMarks != null || totalMarks != null || obtainMarks != null)
@@ -389,6 +392,10 @@ namespace pkteachers
                                 writtenMarks = null;
                                 totalMarks = null;
                                 obtainMarks = null;
+                            }
+                            if (subjectMissing)
+                            {
+                                await Shell.Current.DisplayAlert("Error", "Please check your subject name or its spelling in the test examination of the College.", "OK");
                             }
                         }
                     }
@@ -424,15 +431,16 @@ namespace pkteachers
                 using (SqlConnection connection = new SqlConnection(myDatabaseConnectionString))
                 {
                     await connection.OpenAsync();
+                    using SqlTransaction transaction = connection.BeginTransaction();
 
                     foreach (var record in Examinations)
                     {
-                        int subjectIndex = 1;
+                        int subjectIndex = 0;
                         record.Subject = selectedSubject;
                         for (int i = 1; i <= 25; i++)
                         {
                             string examSubColumn = $"exam_sub{i}";
-                            string subject = await CheckExamSubjectAsync(examSubColumn);
+                            string subject = await CheckExamSubjectAsync(examSubColumn, record.RollNumber, connection, transaction);
                             subject = subject.ToString().Trim().ToUpper();
 
                             if (record.Subject == subject)
@@ -440,6 +448,10 @@ namespace pkteachers
                                 subjectIndex = i;
                                 break;
                             }
+                        }
+                        if (subjectIndex == 0)
+                        {
+                            throw new InvalidOperationException($"Subject {selectedSubject} was not found for roll number {record.RollNumber}.");
                         }
 
                         string oralColumn = $"exam_oral{subjectIndex}";
@@ -490,7 +502,7 @@ namespace pkteachers
                     WHERE roll_number = @rollNumber
                     AND curr_class = @class";
 
-                        using (SqlCommand updateCommand = new SqlCommand(updateQuery, connection))
+                        using (SqlCommand updateCommand = new SqlCommand(updateQuery, connection, transaction))
                         {
                             updateCommand.Parameters.AddWithValue("@oralMarks", isOralA ? (object)DBNull.Value : oralValue);
                             updateCommand.Parameters.AddWithValue("@writtenMarks", isWrittenA ? (object)DBNull.Value : writtenValue);
@@ -502,6 +514,7 @@ namespace pkteachers
                             await updateCommand.ExecuteNonQueryAsync();
                         }
                     }
+                    transaction.Commit();
 
                     LoadingIndicator.IsVisible = false;
                     LoadingIndicator.IsRunning = false;
@@ -512,30 +525,30 @@ namespace pkteachers
             }
             catch (Exception ex)
             {
+                LoadingIndicator.IsVisible = false;
+                LoadingIndicator.IsRunning = false;
                 await DisplayAlert("Error", "An error occurred: " + ex.Message, "OK");
             }
         }
 
-        private async Task<string> CheckExamSubjectAsync(string examSubColumn)
+        private async Task<string> CheckExamSubjectAsync(string examSubColumn, string rollNumber, SqlConnection connection, SqlTransaction transaction)
         {
             string myDatabaseConnectionString = $"Server=db-host.example,1433;User Id=app_user;Password=<db-password>;Database={pincode}_myschool;Encrypt=True;TrustServerCertificate=False;";
             string selectedClass = ClassPicker.SelectedItem?.ToString() ?? string.Empty;
-            string query = $"SELECT {examSubColumn} FROM test_examination_college WHERE curr_class = @class";
+            string query = $"SELECT {examSubColumn} FROM test_examination_college WHERE curr_class = @class AND roll_number = @rollNumber";
 
             try
             {
-                using (SqlConnection connection = new SqlConnection(myDatabaseConnectionString))
+                // On the update's connection and transaction: a second connection would wait on the rows the update holds.
+                using (SqlCommand command = new SqlCommand(query, connection, transaction))
                 {
-                    await connection.OpenAsync();
-                    using (SqlCommand command = new SqlCommand(query, connection))
+                    command.Parameters.AddWithValue("@class", selectedClass);
+                    command.Parameters.AddWithValue("@rollNumber", rollNumber);
+                    using (SqlDataReader reader = await command.ExecuteReaderAsync())
                     {
-                        command.Parameters.AddWithValue("@class", selectedClass);
-                        using (SqlDataReader reader = await command.ExecuteReaderAsync())
+                        if (await reader.ReadAsync())
                         {
-                            if (await reader.ReadAsync())
-                            {
-                                return reader[examSubColumn]?.ToString() ?? string.Empty;
-                            }
+                            return reader[examSubColumn]?.ToString() ?? string.Empty;
                         }
                     }
                 }

@@ -199,13 +199,15 @@ namespace pkteachers
 
         private async void OnClassPickerSelectedIndexChanged(object sender, EventArgs e)
         {
+            int subjectIndex = SubjectPicker.SelectedIndex;
             if (ClassPicker.SelectedIndex != -1)
             {
                 var selectedClass = ClassPicker.SelectedItem.ToString();
                 await PopulateSubjectPickerAsync(selectedClass, addressNumber, pincode);
             }
 
-            if (SubjectPicker.SelectedItem != null)
+            // A changed subject index has already reloaded the data through the subject picker's handler.
+            if (ClassPicker.SelectedIndex != -1 && SubjectPicker.SelectedItem != null && SubjectPicker.SelectedIndex == subjectIndex)
             {
                 string selectedTable = SubjectPicker.SelectedItem.ToString().ToUpper();
                 LoadData();
@@ -303,6 +305,7 @@ namespace pkteachers
 
             Examinations.Clear();
             bool isObtainMarksGreaterThanZero = false;
+            bool subjectMissing = false;
             try
             {
                 using (SqlConnection connection = new SqlConnection(connectionString1))
@@ -353,7 +356,7 @@ namespace pkteachers
                                 }
                                 if (!subjectFound)
                                 {
-                                    await Shell.Current.DisplayAlert("Error", "Please check your subject name or its spelling in the examination of the College.", "OK");
+                                    subjectMissing = true;
                                 }
 
                                 if (oralMarks != null || writtenMarks != null || totalMarks != null || obtainMarks != null)
@@ -372,7 +375,10 @@ namespace pkteachers
                                 totalMarks = null;
                                 obtainMarks = null;
                             }
-                           
+                            if (subjectMissing)
+                            {
+                                await Shell.Current.DisplayAlert("Error", "Please check your subject name or its spelling in the examination of the College.", "OK");
+                            }
                         }
                     }
                 }
@@ -408,17 +414,18 @@ namespace pkteachers
                 using (SqlConnection connection = new SqlConnection(connectionString1))
                 {
                     await connection.OpenAsync();
+                    using SqlTransaction transaction = connection.BeginTransaction();
 
                     foreach (var record in Examinations)
                     {
-                        int subjectIndex = 1;
+                        int subjectIndex = 0;
                         record.Subject = selectedSubject;
                         
                         for (int i = 1; i <= 25; i++)
                         {
                             string examsubColumn = $"exam_sub{i}";
 
-                            string subject = await CheckExamSubjectAsync(examsubColumn);
+                            string subject = await CheckExamSubjectAsync(examsubColumn, record.RollNumber, connection, transaction);
                             subject = subject.ToString().Trim().ToUpper();
 
                             if (record.Subject == subject)
@@ -426,6 +433,10 @@ namespace pkteachers
                                 subjectIndex = i;
                                 break;
                             }
+                        }
+                        if (subjectIndex == 0)
+                        {
+                            throw new InvalidOperationException($"Subject {selectedSubject} was not found for roll number {record.RollNumber}.");
                         }
 
                         string oralColumn = $"exam_oral{subjectIndex}";
@@ -477,7 +488,7 @@ namespace pkteachers
                     WHERE roll_number = @rollNumber
                     AND curr_class = @class";
 
-                        using (SqlCommand updateCommand = new SqlCommand(updateQuery, connection))
+                        using (SqlCommand updateCommand = new SqlCommand(updateQuery, connection, transaction))
                         {
                             updateCommand.Parameters.AddWithValue("@oralMarks", isOralAbsent ? (object)DBNull.Value : oralMarks);
                             updateCommand.Parameters.AddWithValue("@writtenMarks", isWrittenAbsent ? (object)DBNull.Value : writtenMarks);
@@ -491,6 +502,7 @@ namespace pkteachers
                         }
                         
                     }
+                    transaction.Commit();
 
                     LoadingIndicator.IsVisible = false;
                     LoadingIndicator.IsRunning = false;
@@ -501,33 +513,32 @@ namespace pkteachers
             }
             catch (Exception ex)
             {
+                LoadingIndicator.IsVisible = false;
+                LoadingIndicator.IsRunning = false;
                 await DisplayAlert("Error", "An error occurred: " + ex.Message, "OK");
             }
         }
         
-        private async Task<string> CheckExamSubjectAsync(string examSubColumn)
+        private async Task<string> CheckExamSubjectAsync(string examSubColumn, string rollNumber, SqlConnection connection, SqlTransaction transaction)
         {
             string connectionString1 = $"Server=db.school-portal.example,1433;User Id=app_user;Password=YOUR_PASSWORD;Database={pincode}_myschool;Encrypt=True;TrustServerCertificate=False;";
             string selectedClass = ClassPicker.SelectedItem?.ToString() ?? string.Empty;
 
-            string query = $"SELECT {examSubColumn} FROM college_examination WHERE curr_class = @class";
+            string query = $"SELECT {examSubColumn} FROM college_examination WHERE curr_class = @class AND roll_number = @rollNumber";
 
             try
             {
-                using (SqlConnection connection = new SqlConnection(connectionString1))
+                // On the update's connection and transaction: a second connection would wait on the rows the update holds.
+                using (SqlCommand command = new SqlCommand(query, connection, transaction))
                 {
-                    await connection.OpenAsync();
+                    command.Parameters.AddWithValue("@class", selectedClass);
+                    command.Parameters.AddWithValue("@rollNumber", rollNumber);
 
-                    using (SqlCommand command = new SqlCommand(query, connection))
+                    using (SqlDataReader reader = await command.ExecuteReaderAsync())
                     {
-                        command.Parameters.AddWithValue("@class", selectedClass);
-
-                        using (SqlDataReader reader = await command.ExecuteReaderAsync())
+                        if (await reader.ReadAsync())
                         {
-                            if (await reader.ReadAsync())
-                            {
-                                return reader[examSubColumn]?.ToString() ?? string.Empty; 
-                            }
+                            return reader[examSubColumn]?.ToString() ?? string.Empty;
                         }
                     }
                 }

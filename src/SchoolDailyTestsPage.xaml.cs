@@ -200,7 +200,7 @@ public partial class SchoolDailyTestsPage : ContentPage
 
     private async void OnClassPickerSelectedIndexChanged(object sender, EventArgs e)
     {
-        
+        int subjectIndex = SubjectPicker.SelectedIndex;
         // Check if the selection has changed
         if (ClassPicker.SelectedIndex != -1)
         {
@@ -208,7 +208,8 @@ public partial class SchoolDailyTestsPage : ContentPage
             await PopulateSubjectPickerAsync(selectedText, addressNumber, pincode);
         }
 
-        if (SubjectPicker.SelectedItem != null)
+        // A changed subject index has already reloaded the data through the subject picker's handler.
+        if (ClassPicker.SelectedIndex != -1 && SubjectPicker.SelectedItem != null && SubjectPicker.SelectedIndex == subjectIndex)
         {
             var selectedSubject = SubjectPicker.SelectedItem.ToString().ToUpper();
             LoadData();
@@ -323,6 +324,7 @@ public partial class SchoolDailyTestsPage : ContentPage
         Examinations.Clear();
 
         bool isObtainMarksGreaterThanZero = false;
+        bool subjectMissing = false;
 
         try
         {
@@ -379,8 +381,8 @@ public partial class SchoolDailyTestsPage : ContentPage
 
                             if (!subjectFound)
                             {
-                                // Display an alert if the subject is not found
-                                await Shell.Current.DisplayAlert("Error", "Please check your subject name or its spelling in the Test examination of the School.", "OK");
+                                // Alert once after all rows if the subject is not found
+                                subjectMissing = true;
 
 
 
@@ -404,6 +406,10 @@ public partial class SchoolDailyTestsPage : ContentPage
 
 
                             }
+                        if (subjectMissing)
+                        {
+                            await Shell.Current.DisplayAlert("Error", "Please check your subject name or its spelling in the Test examination of the School.", "OK");
+                        }
                     }
                 }
             }
@@ -445,11 +451,12 @@ public partial class SchoolDailyTestsPage : ContentPage
             using (var connection = new SqlConnection(local_connectionString))
             {
                 await connection.OpenAsync();
+                using var transaction = connection.BeginTransaction();
 
                 // Loop through all rows in the ExaminationsCollectionView
                 foreach (var record in Examinations)
                 {
-                    int subjectIndex = 1; // Default to first subject
+                    int subjectIndex = 0; // None found yet
 
                     record.Subject = selectedSubject;
 
@@ -457,7 +464,7 @@ public partial class SchoolDailyTestsPage : ContentPage
                     for (int i = 1; i <= 25; i++)
                     {
                         string subjectColumn = $"exam_sub{i}";
-                        string subColumn = await CheckExamSubjectAsync(subjectColumn);
+                        string subColumn = await CheckExamSubjectAsync(subjectColumn, record.RollNumber, connection, transaction);
                         subColumn = subColumn.ToString().Trim().ToUpper();
 
                         if (record.Subject == subColumn)
@@ -465,6 +472,10 @@ public partial class SchoolDailyTestsPage : ContentPage
                             subjectIndex = i;
                             break;
                         }
+                    }
+                    if (subjectIndex == 0)
+                    {
+                        throw new InvalidOperationException($"Subject {selectedSubject} was not found for roll number {record.RollNumber}.");
                     }
 
                     // Update marks for the corresponding subject
@@ -520,7 +531,7 @@ public partial class SchoolDailyTestsPage : ContentPage
                     AND curr_class = @class";
 
                     // Execute the update for each record
-                    using (var updateCommand = new SqlCommand(updateQuery, connection))
+                    using (var updateCommand = new SqlCommand(updateQuery, connection, transaction))
                     {
                         updateCommand.Parameters.AddWithValue("@oralMarks", isAbsentOral ? (object)DBNull.Value : oraldecimal);
                         updateCommand.Parameters.AddWithValue("@writtenMarks", isAbsentWritten ? (object)DBNull.Value : writtendecimal);
@@ -534,6 +545,7 @@ public partial class SchoolDailyTestsPage : ContentPage
 
                     }
                 }
+                transaction.Commit();
 
                 // Hide loading indicator and allow refresh
                 LoadingIndicator.IsVisible = false;
@@ -554,7 +566,7 @@ public partial class SchoolDailyTestsPage : ContentPage
     }
 
 
-    private async Task<string> CheckExamSubjectAsync(string examSubColumn)
+    private async Task<string> CheckExamSubjectAsync(string examSubColumn, string rollNumber, SqlConnection connection, SqlTransaction transaction)
     {
 
         var connectionString = $"Server=db.example,1433;User Id=app_user;Password=<password>;Database={pincode}_myschool;Encrypt=True;TrustServerCertificate=False;";
@@ -563,23 +575,21 @@ public partial class SchoolDailyTestsPage : ContentPage
         // Get the value of selected class
         var selectedClass = ClassPicker.SelectedItem?.ToString() ?? string.Empty;
 
-        string query = $"SELECT {examSubColumn} FROM test_examination WHERE curr_class = @class";
+        string query = $"SELECT {examSubColumn} FROM test_examination WHERE curr_class = @class AND roll_number = @rollNumber";
 
         try
         {
-            using (var connection = new SqlConnection(connectionString))
+            // On the update's connection and transaction: a second connection would wait on the rows the update holds.
+            using (var command = new SqlCommand(query, connection, transaction))
             {
-                await connection.OpenAsync();
-                using (var command = new SqlCommand(query, connection))
-                {
-                    command.Parameters.AddWithValue("@class", selectedClass);
+                command.Parameters.AddWithValue("@class", selectedClass);
+                command.Parameters.AddWithValue("@rollNumber", rollNumber);
 
-                    using (var reader = await command.ExecuteReaderAsync())
+                using (var reader = await command.ExecuteReaderAsync())
+                {
+                    if (await reader.ReadAsync())
                     {
-                        if (await reader.ReadAsync())
-                        {
-                            return reader[examSubColumn]?.ToString() ?? string.Empty;
-                        }
+                        return reader[examSubColumn]?.ToString() ?? string.Empty;
                     }
                 }
             }

@@ -189,7 +189,7 @@ namespace pkteachers
 
         private async void OnClassPickerSelectedIndexChanged(object sender, EventArgs e)
         {
-
+            int subjectIndex = SubjectPicker.SelectedIndex;
             // Check if an item is selected
             if (ClassPicker.SelectedIndex != -1)
             {
@@ -200,7 +200,8 @@ namespace pkteachers
                 await PopulateSubjectPickerAsync(selectedClass, addressNumber, pincode);
 
             }
-            if (SubjectPicker.SelectedItem != null)
+            // A changed subject index has already reloaded the data through the subject picker's handler.
+            if (ClassPicker.SelectedIndex != -1 && SubjectPicker.SelectedItem != null && SubjectPicker.SelectedIndex == subjectIndex)
             {
                 var selected_subject = SubjectPicker.SelectedItem.ToString().ToUpper();
 
@@ -304,6 +305,7 @@ namespace pkteachers
 
             Examinations.Clear();
             bool isObtainMarksGreaterThanZero = false;
+            bool isSubjectMissing = false;
 
             try
             {
@@ -353,7 +355,7 @@ namespace pkteachers
                                 }
                                 if (!isSubjectMatched)
                                 {
-                                    await Shell.Current.DisplayAlert("Error", "Please check your subject name or its spelling in the Test examination of the School.", "OK");
+                                    isSubjectMissing = true;
                                 }
                                 if (oralMarks != null || writtenMarks != null || totalMarks != null || obtainMarks != null)
                                 {
@@ -372,6 +374,10 @@ namespace pkteachers
                                 writtenMarks = null;
                                 totalMarks = null;
                                 obtainMarks = null;
+                            }
+                            if (isSubjectMissing)
+                            {
+                                await Shell.Current.DisplayAlert("Error", "Please check your subject name or its spelling in the Test examination of the School.", "OK");
                             }
                         }
                     }
@@ -409,17 +415,18 @@ namespace pkteachers
                 using (SqlConnection connection = new SqlConnection(connectionString1))
                 {
                     await connection.OpenAsync();
+                    using SqlTransaction transaction = connection.BeginTransaction();
 
                     foreach (var examination in Examinations)
                     {
-                        int subjectIndex = 1; // Default value
+                        int subjectIndex = 0; // None found yet
                         examination.Subject = selectedSubject;
 
                         // Find the column that matches the selected subject
                         for (int i = 1; i <= 25; i++)
                         {
                             var examSubColumn = $"exam_sub{i}";
-                            var examSubValue = await CheckExamSubjectAsync(examSubColumn);
+                            var examSubValue = await CheckExamSubjectAsync(examSubColumn, examination.RollNumber, connection, transaction);
                             examSubValue = examSubValue.ToString().Trim().ToUpper();
 
                             if (examination.Subject == examSubValue)
@@ -427,6 +434,10 @@ namespace pkteachers
                                 subjectIndex = i;
                                 break;
                             }
+                        }
+                        if (subjectIndex == 0)
+                        {
+                            throw new InvalidOperationException($"Subject {selectedSubject} was not found for roll number {examination.RollNumber}.");
                         }
 
                         var oralColumn = $"exam_oral{subjectIndex}";
@@ -476,7 +487,7 @@ namespace pkteachers
                     WHERE roll_number = @rollNumber
                     AND curr_class = @class";
 
-                        using (SqlCommand updateCommand = new SqlCommand(updateQuery, connection))
+                        using (SqlCommand updateCommand = new SqlCommand(updateQuery, connection, transaction))
                         {
                             updateCommand.Parameters.AddWithValue("@oralMarks", isOralAbsent ? DBNull.Value : calculatedOralMarks);
                             updateCommand.Parameters.AddWithValue("@writtenMarks", isWrittenAbsent ? DBNull.Value : calculatedWrittenMarks);
@@ -488,6 +499,7 @@ namespace pkteachers
                             await updateCommand.ExecuteNonQueryAsync();
                         }
                     }
+                    transaction.Commit();
                 }
 
                 LoadingIndicator.IsVisible = false;
@@ -504,29 +516,26 @@ namespace pkteachers
             }
         }
 
-        private async Task<string> CheckExamSubjectAsync(string examSubColumn)
+        private async Task<string> CheckExamSubjectAsync(string examSubColumn, string rollNumber, SqlConnection connection, SqlTransaction transaction)
         {
             var connectionString1 = $"Server=db.example,1433;User Id=YOUR_DB_USER;Password=YOUR_DB_PASSWORD;Database={pincode}_myschool;Encrypt=True;TrustServerCertificate=False;";
             var selectedClass = ClassPicker.SelectedItem?.ToString() ?? string.Empty;
-            string query = $"SELECT {examSubColumn} FROM examination WHERE curr_class = @class";
+            string query = $"SELECT {examSubColumn} FROM examination WHERE curr_class = @class AND roll_number = @rollNumber";
 
             try
             {
-                using (SqlConnection connection = new SqlConnection(connectionString1))
+                // On the update's connection and transaction: a second connection would wait on the rows the update holds.
+                using (SqlCommand command = new SqlCommand(query, connection, transaction))
                 {
-                    await connection.OpenAsync();
+                    command.Parameters.AddWithValue("@class", selectedClass);
+                    command.Parameters.AddWithValue("@rollNumber", rollNumber);
 
-                    using (SqlCommand command = new SqlCommand(query, connection))
+                    using (SqlDataReader reader = await command.ExecuteReaderAsync())
                     {
-                        command.Parameters.AddWithValue("@class", selectedClass);
-
-                        using (SqlDataReader reader = await command.ExecuteReaderAsync())
+                        if (await reader.ReadAsync())
                         {
-                            if (await reader.ReadAsync())
-                            {
-                                var examSubValue = reader[examSubColumn]?.ToString() ?? string.Empty;
-                                return examSubValue;
-                            }
+                            var examSubValue = reader[examSubColumn]?.ToString() ?? string.Empty;
+                            return examSubValue;
                         }
                     }
                 }
