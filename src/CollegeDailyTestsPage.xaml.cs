@@ -533,7 +533,6 @@ namespace pkteachers
 
         private async Task<string> CheckExamSubjectAsync(string examSubColumn, string rollNumber, SqlConnection connection, SqlTransaction transaction)
         {
-            string myDatabaseConnectionString = $"Server=db-host.example,1433;User Id=app_user;Password=<db-password>;Database={pincode}_myschool;Encrypt=True;TrustServerCertificate=False;";
             string selectedClass = ClassPicker.SelectedItem?.ToString() ?? string.Empty;
             string query = $"SELECT {examSubColumn} FROM test_examination_college WHERE curr_class = @class AND roll_number = @rollNumber";
 

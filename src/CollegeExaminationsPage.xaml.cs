@@ -521,7 +521,6 @@ namespace pkteachers
         
         private async Task<string> CheckExamSubjectAsync(string examSubColumn, string rollNumber, SqlConnection connection, SqlTransaction transaction)
         {
-            string connectionString1 = $"Server=db.school-portal.example,1433;User Id=app_user;Password=YOUR_PASSWORD;Database={pincode}_myschool;Encrypt=True;TrustServerCertificate=False;";
             string selectedClass = ClassPicker.SelectedItem?.ToString() ?? string.Empty;
 
             string query = $"SELECT {examSubColumn} FROM college_examination WHERE curr_class = @class AND roll_number = @rollNumber";

@@ -569,8 +569,6 @@ public partial class SchoolDailyTestsPage : ContentPage
     private async Task<string> CheckExamSubjectAsync(string examSubColumn, string rollNumber, SqlConnection connection, SqlTransaction transaction)
     {
 
-        var connectionString = $"Server=db.example,1433;User Id=app_user;Password=<password>;Database={pincode}_myschool;Encrypt=True;TrustServerCertificate=False;";
-
 
         // Get the value of selected class
         var selectedClass = ClassPicker.SelectedItem?.ToString() ?? string.Empty;

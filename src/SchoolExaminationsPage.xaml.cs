@@ -518,7 +518,6 @@ namespace pkteachers
 
         private async Task<string> CheckExamSubjectAsync(string examSubColumn, string rollNumber, SqlConnection connection, SqlTransaction transaction)
         {
-            var connectionString1 = $"Server=db.example,1433;User Id=YOUR_DB_USER;Password=YOUR_DB_PASSWORD;Database={pincode}_myschool;Encrypt=True;TrustServerCertificate=False;";
             var selectedClass = ClassPicker.SelectedItem?.ToString() ?? string.Empty;
             string query = $"SELECT {examSubColumn} FROM examination WHERE curr_class = @class AND roll_number = @rollNumber";
 
