@@ -13,13 +13,7 @@ public class DailyBasedTestsTests
         const string subjects = "'English', 'Urdu', 'Math'";
         Phone.Sql(Phone.School, "INSERT INTO daily_based_tests (roll_number, name, curr_class, exam_sub1, exam_sub2, exam_sub3) VALUES " +
             $"(1, 'Ali', '5A', {subjects}), (2, 'Sara', '5A', {subjects}), (3, 'Omar', '5A', {subjects}), (4, 'Hina', '5A', {subjects}), (1, 'Zain', '6B', {subjects})");
-        Open(phone);
-        phone.Pick("", "5A");
-        phone.Pick("", "MATH", 1);
-        int total = phone.Number("entry");
-        phone.Send($"type {total} 50");
-        phone.Send($"type {total + 1} 20");
-        phone.Tap("Proceed to Marks Entry");
+        OpenMarksEntryOfMathIn5A(phone);
 
         string[] typed = { "35", "12", "20", "A" };  // rolls 1-4
         int first = phone.Number("entry");
@@ -43,13 +37,7 @@ public class DailyBasedTestsTests
         // Ali has Math in column 3, Sara in column 1 (her column 3 is Urdu and must stay empty).
         Phone.Sql(Phone.School, "INSERT INTO daily_based_tests (roll_number, name, curr_class, exam_sub1, exam_sub2, exam_sub3) VALUES " +
             "(1, 'Ali', '5A', 'English', 'Urdu', 'Math'), (2, 'Sara', '5A', 'Math', 'English', 'Urdu')");
-        Open(phone);
-        phone.Pick("", "5A");
-        phone.Pick("", "MATH", 1);
-        int total = phone.Number("entry");
-        phone.Send($"type {total} 50");
-        phone.Send($"type {total + 1} 20");
-        phone.Tap("Proceed to Marks Entry");
+        OpenMarksEntryOfMathIn5A(phone);
         int first = phone.Number("entry");
         phone.Send($"type {first} 35");
         phone.Send($"type {first + 1} 12");
@@ -90,6 +78,18 @@ public class DailyBasedTestsTests
         phone.SignIn();
         phone.Tap("Marks Entry!");
         phone.Tap("Daily Based Tests");
+    }
+
+    /// <summary>Opens the marks entry of Math in 5A, out of a total of 50 with 20 to pass.</summary>
+    static void OpenMarksEntryOfMathIn5A(Phone phone)
+    {
+        Open(phone);
+        phone.Pick("", "5A");
+        phone.Pick("", "MATH", 1);
+        int total = phone.Number("entry");
+        phone.Send($"type {total} 50");
+        phone.Send($"type {total + 1} 20");
+        phone.Tap("Proceed to Marks Entry");
     }
 
     /// <summary>Proceed shows this alert and stays on the page.</summary>

@@ -49,13 +49,7 @@ public class HomeworkTests
     public void ChangingClassKeepsThePreviousClassHomework()
     {
         using var phone = new Phone();
-        Phone.Sql(Phone.School, "UPDATE teacher_accounts SET class4 = '6B', subject4 = 'Science' WHERE number = '7'");
-        Phone.Sql(Phone.Central, "INSERT INTO pincode_homework (pincode, teacher, curr_class, subject, homework, [date]) " +
-            "VALUES ('12345', 'Amina Khan', '5A', 'English', 'Essay on spring', @date)", ("@date", Today));
-        phone.SignIn();
-        phone.Tap("Allot Homework");
-        phone.Pick("", "5A");
-        Assert.Contains("editor: Essay on spring", phone.Pick("", "English", 1));
+        OpenEnglishOf5AWithItsHomework(phone);
         Assert.Contains("picker: Science | Urdu, Science", phone.Pick("", "6B"));
 
         Type(phone, "Plants worksheet");
@@ -88,13 +82,7 @@ public class HomeworkTests
     public void FailedLoadAfterClassChangeDoesNotOverwriteThePreviousClassHomework()
     {
         using var phone = new Phone();
-        Phone.Sql(Phone.School, "UPDATE teacher_accounts SET class4 = '6B', subject4 = 'Science' WHERE number = '7'");
-        Phone.Sql(Phone.Central, "INSERT INTO pincode_homework (pincode, teacher, curr_class, subject, homework, [date]) " +
-            "VALUES ('12345', 'Amina Khan', '5A', 'English', 'Essay on spring', @date)", ("@date", Today));
-        phone.SignIn();
-        phone.Tap("Allot Homework");
-        phone.Pick("", "5A");
-        Assert.Contains("editor: Essay on spring", phone.Pick("", "English", 1));
+        OpenEnglishOf5AWithItsHomework(phone);
         Phone.Sql(Phone.Central, "ALTER TABLE pincode_homework RENAME TO pincode_homework_away");
         Assert.Contains("SQL Error", phone.Pick("", "6B"));
         Phone.Sql(Phone.Central, "ALTER TABLE pincode_homework_away RENAME TO pincode_homework");
@@ -104,6 +92,18 @@ public class HomeworkTests
         phone.Send("no");
         Assert.Equal("Essay on spring", Phone.Value(Phone.Central, "SELECT homework FROM pincode_homework WHERE serial = 1"));
         Assert.Equal("2", Count());
+    }
+
+    /// <summary>Today's English homework of 5A in the table, and the page showing it; the teacher also teaches Science in 6B.</summary>
+    static void OpenEnglishOf5AWithItsHomework(Phone phone)
+    {
+        Phone.Sql(Phone.School, "UPDATE teacher_accounts SET class4 = '6B', subject4 = 'Science' WHERE number = '7'");
+        Phone.Sql(Phone.Central, "INSERT INTO pincode_homework (pincode, teacher, curr_class, subject, homework, [date]) " +
+            "VALUES ('12345', 'Amina Khan', '5A', 'English', 'Essay on spring', @date)", ("@date", Today));
+        phone.SignIn();
+        phone.Tap("Allot Homework");
+        phone.Pick("", "5A");
+        Assert.Contains("editor: Essay on spring", phone.Pick("", "English", 1));
     }
 
     static void Type(Phone phone, string text) => phone.Send($"type {phone.Number("editor")} {text}");
